@@ -37,6 +37,13 @@ namespace DrareLio
         /// 缓存数据库文件路径
         /// </summary>
         string mDbFilePath = string.Empty;
+
+        /// <summary>
+        /// 缓存表结构: the tables that the SQL below names, created when the database lacks them
+        /// </summary>
+        const string CreateTablesSql = @"Create Table If Not Exists [ApiCache] ([UrlMd5] Text,[Url] Text,[Content] Text,[ContentMd5] Text,[LastVisit] Text);
+                                        Create Table If Not Exists [ResourcesCache] ([ResourceUrlMd5] Text,[RedirectUrl] Text,[ResourceUrl] Text,[Etag] Text,[LastModified] Text,[Path] Text);
+                                        Create Table If Not Exists [ApiResourceRelation] ([Id] Integer Primary Key Autoincrement,[ApiUrlMd5] Text,[ResourceUrlMd5] Text);";
         #endregion
 
         #region 构造函数
@@ -51,6 +58,7 @@ namespace DrareLio
             DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             mDbFilePath = string.Format("{0}\\CacheResources\\CacheResources.db", dir.Parent.FullName);
             mSqliteHelper = new SQLiteDBHelper(mDbFilePath, null);
+            mSqliteHelper.ExecuteNonQuery(CreateTablesSql);
         }
         #endregion
 
