@@ -81,7 +81,8 @@ namespace DrareLio
         /// <returns></returns>
         public string lookForAvailableResourceUrl(string url)
         {
-            return null;
+            ResourceCache resource = queryResource(url);
+            return resource == null ? null : ResourceCache.OfflineResourcesPath + resource.Path;
         }
         #endregion 资源离线（走缓存读取）
 
@@ -376,8 +377,9 @@ namespace DrareLio
                         {
                             // A matched key with a different Path means the file was replaced, for
                             // example old.png becoming new.png, so the online record is queued for
-                            // backup; an identical Path needs no change.
-                            if (newResource.Path != newResource2.Path)
+                            // backup; an identical Path needs no change. The online Path is compared
+                            // in its stored form, without the OfflineResourcesPath prefix.
+                            if (newResource.Path.Replace(ResourceCache.OfflineResourcesPath, "") != newResource2.Path)
                             {
                                 backupResourceResults.Add(newResource);
                             }
