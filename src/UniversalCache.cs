@@ -138,7 +138,7 @@ namespace DrareLio
                 string strWhere = string.Empty;
                 // URLs on this host are searched under both the port-8082 spelling and the plain
                 // spelling, so a row stored under either one is found. The port prefix is tested
-                // first because the plain prefix is also a prefix of it.
+                // first because the plain prefix is also a prefix of it. Any other URL is matched as given.
                 if (resourceUrl.StartsWith("http://www.cdn-host.example:8082"))
                 {
                     strWhere = string.Format("[ResourceUrl]='{0}' or [ResourceUrl]='{1}'", EscapeSql(resourceUrl.Replace("http://www.cdn-host.example:8082", "http://www.cdn-host.example")), EscapeSql(resourceUrl));
@@ -146,6 +146,10 @@ namespace DrareLio
                 else if (resourceUrl.StartsWith("http://www.cdn-host.example"))
                 {
                     strWhere = string.Format("[ResourceUrl]='{0}' or [ResourceUrl]='{1}'", EscapeSql(resourceUrl), EscapeSql(resourceUrl.Replace("http://www.cdn-host.example", "http://www.cdn-host.example:8082")));
+                }
+                else
+                {
+                    strWhere = string.Format("[ResourceUrl]='{0}'", EscapeSql(resourceUrl));
                 }
                 string strSql = string.Format("Select [ResourceUrlMd5],[RedirectUrl],[ResourceUrl],[Path],[Etag],[LastModified] From [ResourcesCache] Where {0}", strWhere);
 
@@ -481,13 +485,13 @@ namespace DrareLio
             }
             catch (Exception exception)
             {
-                // On an error, files named by the online records are deleted by joining each Path
-                // to OfflineResourcesPath.
+                // On an error, files named by the online records are deleted by joining each Path,
+                // without its OfflineResourcesPath prefix, to OfflineResourcesPath.
                 foreach (ResourceCache resourceExceptionCache in onlineResourceResults)
                 {
                     if (resourceExceptionCache != null)
                     {
-                        string strFile = ResourceCache.OfflineResourcesPath + resourceExceptionCache.Path;
+                        string strFile = ResourceCache.OfflineResourcesPath + resourceExceptionCache.Path?.Replace(ResourceCache.OfflineResourcesPath, "");
                         if (File.Exists(strFile))
                         {
                             File.Delete(strFile);

@@ -109,7 +109,7 @@ public class UniversalCacheTests : IDisposable
     }
 
     [Fact]
-    public void QueryResource_FindsEitherHostSpelling_DropsRowWhenFileGone_NullForOtherHost()
+    public void QueryResource_FindsEitherHostSpelling_DropsRowWhenFileGone_MatchesOtherHostsAsGiven()
     {
         UniversalCache cache = new UniversalCache();
         string file = WriteFile("a.png");
@@ -125,8 +125,12 @@ public class UniversalCacheTests : IDisposable
         Assert.Empty(cache.queryResource(Api, new[] { Cdn8082 + "/a.png" }));
         Assert.False(ErrorLogged());
 
-        Assert.Null(cache.queryResource("http://other.example/a.png"));
-        Assert.True(ErrorLogged());
+        string other = "http://other.example/b.png", otherFile = WriteFile("b.png");
+        cache.updateResource(null, new List<ResourceCache> { Resource(Api, "kb", other, otherFile) });
+        cache.updateResource(null, new List<ResourceCache> { Resource(Api2, "kb", other, otherFile) });
+        Assert.Equal("b.png", cache.queryResource(other).Path);
+        Assert.Single(cache.queryResource(Api2, new[] { other }));
+        Assert.False(ErrorLogged());
     }
 
     [Fact]
