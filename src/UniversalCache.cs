@@ -352,38 +352,38 @@ namespace DrareLio
                 //求新增资源及需要备份的资源列表
                 if (onlineResourceResults != null)
                 {
-                    // isNew becomes true when a local record has the same key; an online record
+                    // isCached becomes true when a local record has the same key; an online record
                     // with no local match goes to newResourceResults.
                     foreach (var newResource in onlineResourceResults)
                     {
-                        bool isNew = false;
-                        ResourceCache newResource2 = null;
+                        bool isCached = false;
+                        ResourceCache cachedResource = null;
                         if (localResourceResults != null)
                         {
                             foreach (var localResourceResult in localResourceResults)
                             {
                                 if (newResource.ResourceUrlMd5 == localResourceResult.ResourceUrlMd5)
                                 {
-                                    isNew = true;
-                                    newResource2 = localResourceResult;
+                                    isCached = true;
+                                    cachedResource = localResourceResult;
                                     break;
                                 }
                             }
                         }
 
-                        if (!isNew)
+                        if (!isCached)
                         {
                             newResourceResults.Add(newResource);
                             continue;
                         }
 
-                        if (newResource2 != null)
+                        if (cachedResource != null)
                         {
                             // A matched key with a different Path means the file was replaced, for
                             // example old.png becoming new.png, so the online record is queued for
                             // backup; an identical Path needs no change. The online Path is compared
                             // in its stored form, without the OfflineResourcesPath prefix.
-                            if (newResource.Path.Replace(ResourceCache.OfflineResourcesPath, "") != newResource2.Path)
+                            if (newResource.Path.Replace(ResourceCache.OfflineResourcesPath, "") != cachedResource.Path)
                             {
                                 backupResourceResults.Add(newResource);
                             }
@@ -400,7 +400,7 @@ namespace DrareLio
                     {
                         // A local record counts as useless when no online record has its key, so a
                         // null or empty online list marks every local record useless.
-                        bool isUseess = true;
+                        bool isUseless = true;
                         if (onlineResourceResults != null && onlineResourceResults.Count > 0)
                         {
                             // Each local record takes the first online record's API key, which the
@@ -411,12 +411,12 @@ namespace DrareLio
                             {
                                 if (localResource.ResourceUrlMd5 == onlineResource.ResourceUrlMd5)
                                 {
-                                    isUseess = false;
+                                    isUseless = false;
                                     break;
                                 }
                             }
                         }
-                        if (isUseess)
+                        if (isUseless)
                         {
                             uselessResourceResults.Add(localResource);
                         }
