@@ -564,20 +564,20 @@ namespace DrareLio
                 string strSql1 = @"Select r.* 
                                                 From  [ResourcesCache] as r left outer join [ApiResourceRelation] as ar on r.[ResourceUrlMd5]=ar.[ResourceUrlMd5] 
                                                 Where ar.[ResourceUrlMd5] is null";
-                var data = mSqliteHelper.ExecuteDataTable(strSql1);
-                string temp2 = string.Empty;
+                var uselessResources = mSqliteHelper.ExecuteDataTable(strSql1);
+                string resourceKeys = string.Empty;
                 // Each orphan's key joins the IN list and its file is deleted. A failed file
                 // delete is only logged at Info level, and the row is still removed below, which
                 // leaves the file on disk untracked.
-                foreach (DataRow dataRow in data.Rows)
+                foreach (DataRow dataRow in uselessResources.Rows)
                 {
-                    if (temp2 == string.Empty)
+                    if (resourceKeys == string.Empty)
                     {
-                        temp2 += string.Format("'{0}'", EscapeSql(dataRow["ResourceUrlMd5"].ToString()));
+                        resourceKeys += string.Format("'{0}'", EscapeSql(dataRow["ResourceUrlMd5"].ToString()));
                     }
                     else
                     {
-                        temp2 += string.Format(",'{0}'", EscapeSql(dataRow["ResourceUrlMd5"].ToString()));
+                        resourceKeys += string.Format(",'{0}'", EscapeSql(dataRow["ResourceUrlMd5"].ToString()));
                     }
 
                     string strOffLineFile = ResourceCache.OfflineResourcesPath + dataRow["Path"].ToString();
@@ -595,7 +595,7 @@ namespace DrareLio
                 }
                 // One statement removes all the collected rows. It runs after the file loop, so if
                 // it fails, the files are gone while their rows remain.
-                string strSql2 = string.Format("Delete From [ResourcesCache] Where [ResourceUrlMd5] in ({0})", temp2);
+                string strSql2 = string.Format("Delete From [ResourcesCache] Where [ResourceUrlMd5] in ({0})", resourceKeys);
                 mSqliteHelper.ExecuteNonQuery(strSql2);
 
                 // Then responses with no relation rows are removed, which includes any response
@@ -603,20 +603,20 @@ namespace DrareLio
                 string strSql3 = @"Select a.* 
                                             FROM ApiCache AS a LEFT OUTER JOIN ApiResourceRelation AS ar ON a.[UrlMd5]= ar.ApiUrlMd5 
                                             Where ar.[ApiUrlMd5] is null";
-                var data33 = mSqliteHelper.ExecuteDataTable(strSql3);
-                string temp3 = string.Empty;
-                foreach (DataRow dataRow in data33.Rows)
+                var uselessApis = mSqliteHelper.ExecuteDataTable(strSql3);
+                string apiKeys = string.Empty;
+                foreach (DataRow dataRow in uselessApis.Rows)
                 {
-                    if (temp3 == string.Empty)
+                    if (apiKeys == string.Empty)
                     {
-                        temp3 += string.Format("'{0}'", EscapeSql(dataRow["UrlMd5"].ToString()));
+                        apiKeys += string.Format("'{0}'", EscapeSql(dataRow["UrlMd5"].ToString()));
                     }
                     else
                     {
-                        temp3 += string.Format(",'{0}'", EscapeSql(dataRow["UrlMd5"].ToString()));
+                        apiKeys += string.Format(",'{0}'", EscapeSql(dataRow["UrlMd5"].ToString()));
                     }
                 }
-                string strSql4 = string.Format("Delete From [ApiCache] Where [UrlMd5] in ({0})", temp3);
+                string strSql4 = string.Format("Delete From [ApiCache] Where [UrlMd5] in ({0})", apiKeys);
                 mSqliteHelper.ExecuteNonQuery(strSql4);
 
                 // true means both deletes ran without throwing. An error in either step is logged
