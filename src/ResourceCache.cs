@@ -2,7 +2,6 @@
  * Describes one cached resource file with its URLs, Etag and Last-Modified values, and a Path that
  * is stored relative to OfflineResourcesPath.
  */
-using DrareLio;
 using System;
 
 namespace DrareLio
@@ -19,10 +18,8 @@ namespace DrareLio
                 // The folder is CacheResources under the parent of the base directory, ending in a
                 // backslash so a stored relative Path can be appended; base C:\App\bin\ gives
                 // C:\App\CacheResources\.
-                string filepath = string.Empty;
                 System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-                filepath = string.Format("{0}\\CacheResources\\", dir.Parent.FullName);
-                return filepath;
+                return string.Format("{0}\\CacheResources\\", dir.Parent.FullName);
             }
         }
 
@@ -34,7 +31,7 @@ namespace DrareLio
         //[RedirectUrl]
         public string RedirectUrl { get; set; }
 
-        //[ResorceUrl]
+        //[ResourceUrl]
         public string ResourceUrl { get;set;}
 
         //[Etag]

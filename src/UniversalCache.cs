@@ -275,7 +275,7 @@ namespace DrareLio
                 // time, and Url is left as stored.
                 if (localApiCache == null)
                 {
-                    strCommand = string.Format("Insert Into [ApiCache] ([UrlMd5],[Url],[Content],[ContentMd5],[LastVisit]) Values (@UrlMd5,@Url,@Content,@ContentMd5,@LastVisit)");
+                    strCommand = "Insert Into [ApiCache] ([UrlMd5],[Url],[Content],[ContentMd5],[LastVisit]) Values (@UrlMd5,@Url,@Content,@ContentMd5,@LastVisit)";
                     spToAdd = new SQLiteParameter[5] { 
                         new SQLiteParameter("@UrlMd5"), 
                         new SQLiteParameter("@Url"), 
